@@ -1,0 +1,16 @@
+using System.Collections.Concurrent;
+using System.IO.Compression;
+using System.Net.Http.Json;
+using System.Text.Json;
+
+namespace PelriTra.Shared;
+
+/// <summary>
+/// Counts and bytes from one update run, with its final EstadoInstalacion.
+/// </summary>
+public sealed record ResultadoActualizacion(
+    bool Actualizado,
+    int Descargados,
+    int Eliminados,
+    long BytesDescargados,
+    EstadoInstalacion Estado);
