@@ -27,7 +27,7 @@ public sealed class ClienteCanal {
         string ruta = nombre.EndsWith(".json") ? nombre : nombre + ".json";
         byte[] bytes = await _http.GetByteArrayAsync($"{_urlBase}/canales/{ruta}", cancelacion);
         byte[] firma = await _http.GetByteArrayAsync($"{_urlBase}/canales/{ruta}.sig", cancelacion);
-        var resultado = JsonSerializador.Deserializar<CanalPublicacion>(bytes);
+        var resultado = JsonUpdater.Deserializar<CanalPublicacion>(bytes);
 
         // A failed verification throws InvalidDataException. On success, the signature bytes are
         // returned along with the channel.
@@ -44,12 +44,12 @@ public sealed class ClienteCanal {
         CancellationToken cancelacion = default)
     {
         // The leading '/' is trimmed so that joining with the base URL leaves exactly one slash.
-        byte[] bytes = await _http.GetByteArrayAsync($"{_urlBase}/{canal.ManifiestoRemoto.TrimStart('/')}", cancelacion);
-        byte[] firma = await _http.GetByteArrayAsync($"{_urlBase}/{canal.FirmaRemota.TrimStart('/')}", cancelacion);
+        byte[] bytes = await _http.GetByteArrayAsync($"{_urlBase}/{canal.ManifiestoRuta.TrimStart('/')}", cancelacion);
+        byte[] firma = await _http.GetByteArrayAsync($"{_urlBase}/{canal.FirmaManifiestoRuta.TrimStart('/')}", cancelacion);
         // The manifest must match the channel's hash and pass signature verification before it is
         // deserialized.
         ValidarManifiesto(canal, bytes, firma);
-        return JsonSerializador.Deserializar<ManifiestoPublicacion>(bytes);
+        return JsonUpdater.Deserializar<ManifiestoPublicacion>(bytes);
     }
 
     /// <summary>
