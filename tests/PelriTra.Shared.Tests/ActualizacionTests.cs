@@ -1,5 +1,3 @@
-using PelriTra.Shared;
-
 namespace PelriTra.Shared.Tests;
 
 /// <summary>

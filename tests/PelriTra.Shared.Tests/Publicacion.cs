@@ -3,7 +3,6 @@ using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.Extensions.FileProviders;
 using Microsoft.Extensions.Logging;
-using PelriTra.Shared;
 
 namespace PelriTra.Shared.Tests;
 
@@ -55,8 +54,7 @@ public sealed class Publicacion : IAsyncDisposable
         long build,
         Dictionary<string, Dictionary<string, string>> ediciones,
         bool paquetes = false,
-        Dictionary<string, string>? comunForzado = null,
-        string canal = "stable")
+        Dictionary<string, string>? comunForzado = null)
     {
         var fuentes = Path.Combine(Temporal, "fuentes", build.ToString());
         var variantes = new List<VarianteCliente>();
@@ -106,9 +104,9 @@ public sealed class Publicacion : IAsyncDisposable
         };
         var rutaManifiesto = $"manifiestos/{build}.json";
         var bytesManifiesto = FirmarYEscribir(rutaManifiesto, manifiesto);
-        FirmarYEscribir($"canales/{canal}.json", new CanalPublicacion
+        FirmarYEscribir("canales/stable.json", new CanalPublicacion
         {
-            Canal = canal,
+            Canal = "stable",
             Build = build,
             ManifiestoRuta = rutaManifiesto,
             ManifiestoSha256 = SeguridadCriptografica.Sha256Hex(bytesManifiesto),
