@@ -32,14 +32,19 @@ public sealed class ManifiestoPublicacion
     public string ArgumentosJuego { get; init; } = string.Empty;
     public required IReadOnlyList<string> Idiomas { get; init; }
     public required IReadOnlyList<ArchivoPublicacion> Comun { get; init; }
-    public required IReadOnlyDictionary<string, IReadOnlyList<ArchivoPublicacion>> PaquetesIdioma { get; init; }
+    /// <summary>
+    /// Language keys are matched ignoring case, also in a manifest read from JSON.
+    /// </summary>
+    public required IReadOnlyDictionary<string, IReadOnlyList<ArchivoPublicacion>> PaquetesIdioma { get; init =>
+        field = new Dictionary<string, IReadOnlyList<ArchivoPublicacion>>(value, StringComparer.OrdinalIgnoreCase); }
     /// <summary>
     /// These package lists default to empty, so manifests without them still deserialize.
     /// </summary>
     public IReadOnlyList<PaqueteInstalacion> PaquetesInstalacion { get; init; } =
         Array.Empty<PaqueteInstalacion>();
     public IReadOnlyList<string> PaquetesInstalacionComun { get; init; } = Array.Empty<string>();
-    public IReadOnlyDictionary<string, IReadOnlyList<string>> PaquetesInstalacionIdioma { get; init; } =
+    public IReadOnlyDictionary<string, IReadOnlyList<string>> PaquetesInstalacionIdioma { get; init =>
+        field = new Dictionary<string, IReadOnlyList<string>>(value, StringComparer.OrdinalIgnoreCase); } =
         new Dictionary<string, IReadOnlyList<string>>(StringComparer.OrdinalIgnoreCase);
 }
 

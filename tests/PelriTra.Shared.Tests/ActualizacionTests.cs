@@ -95,7 +95,8 @@ public sealed class ActualizacionTests : IAsyncLifetime
     {
         await _publicacion.PublicarAsync(1, Ediciones("v1", "1"), paquetes: true);
 
-        var resultado = await ActualizarAsync();
+        // The language is matched ignoring case, so "ES" gets the "es" edition's files.
+        var resultado = await ActualizarAsync("ES");
         foreach (var (ruta, contenido) in Archivos("v1", "texto es 1"))
             Assert.Equal(contenido, Leer(ruta));
         Assert.Equal(6, resultado.Descargados);
