@@ -1,6 +1,5 @@
 using System;
 using System.Diagnostics;
-using System.Net.Http;
 using System.IO;
 using System.Threading.Tasks;
 using System.Windows;

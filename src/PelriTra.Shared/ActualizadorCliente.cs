@@ -1,7 +1,3 @@
-using System.Buffers;
-using System.IO;
-using System.IO.Compression;
-
 namespace PelriTra.Shared;
 
 public sealed class ActualizadorCliente

@@ -1,8 +1,3 @@
-using System.Collections.Concurrent;
-using System.IO.Compression;
-using System.Net.Http.Json;
-using System.Text.Json;
-
 namespace PelriTra.Shared;
 
 /// <summary>
