@@ -33,7 +33,7 @@ public static class FormatoPaqueteInstalacion
                 // FromHexString throws on odd length or non-hex text; the length check then
                 // rejects valid hex of the wrong size.
                 var hashBytes = Convert.FromHexString(fuente.Sha256);
-                if (hashBytes.Length != 32)
+                if (hashBytes.Length != SHA256.HashSizeInBytes)
                 {
                     throw new InvalidDataException("SHA-256 no valido para " + fuente.RutaRelativa + ".");
                 }
@@ -75,7 +75,7 @@ public static class FormatoPaqueteInstalacion
         var buffer = new byte[1024 * 1024];
         for (var indice = 0; indice < cantidad; indice++)
         {
-            var hashBytes = new byte[32];
+            var hashBytes = new byte[SHA256.HashSizeInBytes];
             await LeerExactoAsync(brotli, hashBytes, cancelacion);
             // Lower-case hex, so keys in archivosPorObjeto must be lower-case unless that
             // dictionary ignores case.
