@@ -14,11 +14,10 @@ public static class ClienteHttpUpdater {
             AutomaticDecompression = DecompressionMethods.None
         };
 
-        var http = new HttpClient(manejador) {
+        return new HttpClient(manejador) {
             Timeout = timeout ?? TimeSpan.FromMinutes(30),
             DefaultRequestVersion = HttpVersion.Version20,
             DefaultVersionPolicy = HttpVersionPolicy.RequestVersionOrLower
         };
-        return http;
     }
 }
