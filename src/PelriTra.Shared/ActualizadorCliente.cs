@@ -2,12 +2,12 @@ namespace PelriTra.Shared;
 
 public sealed class ActualizadorCliente
 {
-    private readonly ClienteCanal _canal;
+    private readonly ClienteCanal _clienteCanal;
     private readonly string _urlBase;
 
     public ActualizadorCliente(ClienteCanal clienteCanal, string urlBase)
     {
-        _canal = clienteCanal;
+        _clienteCanal = clienteCanal;
         _urlBase = urlBase.TrimEnd('/');
     }
 
@@ -97,7 +97,7 @@ public sealed class ActualizadorCliente
             var recurso = $"objects/{prefijo}/{archivo.Objeto}.br";
             var parcial = Path.Combine(cache, archivo.Objeto + ".br.part");
             // A .part file left by an interrupted run is resumed rather than fetched again.
-            await _canal.DescargarReanudableAsync(recurso, parcial, cancelacion);
+            await _clienteCanal.DescargarReanudableAsync(recurso, parcial, cancelacion);
 
             if (!string.Equals(await SeguridadCriptografica.Sha256ArchivoAsync(parcial, cancelacion),
                     archivo.Sha256Comprimido, StringComparison.OrdinalIgnoreCase))
@@ -222,7 +222,7 @@ public sealed class ActualizadorCliente
                 // A partial file already at full size skips the download and goes straight to
                 // verification.
                 if (recibidosAnteriores < paquete.TamanoComprimido)
-                    await _canal.DescargarReanudableAsync(paquete.Ruta, parcial, cancelacion, recibidos =>
+                    await _clienteCanal.DescargarReanudableAsync(paquete.Ruta, parcial, cancelacion, recibidos =>
                     {
                         // bytesRed counts only network bytes. bytesCompletados also includes bytes
                         // resumed from disk.
